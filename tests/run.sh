@@ -5,6 +5,7 @@ set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 tmp=$(mktemp -d); trap 'rm -rf "$tmp"' EXIT
 passed=0 failed=0
+edgepath=Microsoft/Edge/Application/msedge.exe   # where the fallback looks under a root
 
 # A fresh install in a folder with a space in it, with a registry of its own:
 # HOME holds Mono's HKEY_CURRENT_USER, MONO_REGISTRY_PATH its HKEY_LOCAL_MACHINE.
@@ -19,7 +20,7 @@ fresh() {
 reg() { mkdir -p "$1"; printf '<values><value name="%s" type="string">%s</value></values>\n' "$2" "$3" > "$1/values.xml"; }
 apppath() { reg "$1/software/microsoft/windows/currentversion/app paths/msedge.exe" "" "$2"; }
 # edge ROOT BODY: a fake Edge where the fallback looks under ROOT.
-edge() { e=$1/Microsoft/Edge/Application/msedge.exe; mkdir -p "${e%/*}"; printf '#!/bin/sh\n%s\n' "$2" > "$e"; chmod +x "$e"; }
+edge() { e=$1/$edgepath; mkdir -p "${e%/*}"; printf '#!/bin/sh\n%s\n' "$2" > "$e"; chmod +x "$e"; }
 launch() { env MONO_IOMAP=all "$@" timeout 20 mono "$dir/SpatialBrief.exe"; }
 # Starts the launcher, closes the message box it must show, and prints "box"
 # followed by whatever Edge printed.
@@ -53,7 +54,7 @@ check "the launcher exits without waiting for Edge" $((SECONDS - start < 10)) 1
 
 # Find Edge: App Paths, the current user's before the machine's, before the folders.
 fresh; edge "$t/lm" 'echo lm'; edge "$t/x86" 'echo x86'
-apppath "$cu" "$root/stubs/Microsoft/Edge/Application/msedge.exe"; apppath "$lm" "$t/lm/Microsoft/Edge/Application/msedge.exe"
+apppath "$cu" "$root/stubs/$edgepath"; apppath "$lm" "$t/lm/$edgepath"
 check "find Edge by the current user's App Paths" "$(launch 'ProgramFiles(x86)'="$t/x86" | head -1)" "--app=$uri"
 apppath "$cu" "$t/gone/msedge.exe"
 check "a registration whose file is gone is passed over" "$(launch 'ProgramFiles(x86)'="$t/x86")" lm
@@ -73,7 +74,7 @@ fresh; rm -r "$dir/app"
 check "presentation files missing" "$(boxed LOCALAPPDATA="$root/stubs")" box
 fresh
 check "Edge not found" "$(boxed)" box
-fresh; edge "$t/noexec" 'echo started'; chmod -x "$t/noexec/Microsoft/Edge/Application/msedge.exe"
+fresh; edge "$t/noexec" 'echo started'; chmod -x "$t/noexec/$edgepath"
 check "Edge found but it can't be started" "$(boxed LOCALAPPDATA="$t/noexec")" box
 
 echo "$passed passed, $failed failed"
